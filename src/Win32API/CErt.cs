@@ -1,0 +1,13 @@
+namespace RALNONO.Common.Win32API
+{
+    /// <summary>
+    /// Certificate constants of the Windows CryptoAPI.
+    /// </summary>
+    public static class CErt
+    {
+        /// <summary>
+        /// The CRYPT_KEY_PROV_INFO property of a certificate context.
+        /// </summary>
+        public const uint CERT_KEY_PROV_INFO_PROP_ID = 2;
+    }
+}
