@@ -152,8 +152,8 @@ namespace RALNONO.Common.Cryptography
                 throw new ArgumentException(Marshal.GetLastWin32Error().ToString(), "x509");
             }
 
-            int providerType = Marshal.ReadInt32((IntPtr)((int)(IntPtr)ptr + 8));
-            string providerName = Marshal.PtrToStringUni(Marshal.ReadIntPtr((IntPtr)((int)(IntPtr)ptr + 4)));
+            int providerType = Marshal.ReadInt32(ptr, 2 * IntPtr.Size);
+            string providerName = Marshal.PtrToStringUni(Marshal.ReadIntPtr(ptr, IntPtr.Size));
             string containerName = Marshal.PtrToStringUni(Marshal.ReadIntPtr(ptr));
 
             CspParameters parameters = new CspParameters(providerType, providerName, containerName);
