@@ -2,6 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 
 namespace RALNONO.Common.Cryptography
@@ -47,13 +48,14 @@ namespace RALNONO.Common.Cryptography
                 process.StartInfo.RedirectStandardError = true;
 
                 process.Start();
-                process.WaitForExit();
+                Task<string> errorReading = process.StandardError.ReadToEndAsync();
 
                 output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
 
-                if (process.ExitCode == 1)
+                if (process.ExitCode != 0)
                 {
-                    string error = process.StandardError.ReadToEnd();
+                    string error = errorReading.Result;
 
                     if (output.Length > 0)
                     {
