@@ -24,6 +24,7 @@ namespace RALNONO.Common.Cryptography.Tests
             string output;
 
             Assert.Equal(X509ChainStatusFlags.NoError, CertificateVerificator.VerifyRevocation(leaf));
+            Assert.Equal(X509ChainStatusFlags.NoError, CertificateVerificator.VerifyRevocation(TestData.Ca)); // a chain of one
 
             CertUtilFunctions.Revoke("localhost", "RALNONO Test CA", leaf.SerialNumber, RevocationReason.KeyCompromise, out output);
 

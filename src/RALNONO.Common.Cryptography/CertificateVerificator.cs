@@ -34,7 +34,8 @@ namespace RALNONO.Common.Cryptography
 
             IntPtr[] rgpvCerts = new IntPtr[1];
             rgpvCerts[0] = chain.ChainElements[0].Certificate.Handle;
-            stCertRevocationPara.pIssuerCert = chain.ChainElements[1].Certificate.Handle; // Since the signer certificate is first on the chain, it's the second object on the chain that is the certificate of his issuer
+            if (chain.ChainElements.Count > 1) // Else the issuer is left for CertVerifyRevocation to find
+                stCertRevocationPara.pIssuerCert = chain.ChainElements[1].Certificate.Handle; // Since the signer certificate is first on the chain, it's the second object on the chain that is the certificate of his issuer
 
 
             // Executes the verification
@@ -67,8 +68,8 @@ namespace RALNONO.Common.Cryptography
 
 
                     default:
-                        // Any other status is treated as no error.
-                        break;
+                        // Any other status leaves the revocation status unknown.
+                        return X509ChainStatusFlags.RevocationStatusUnknown;
 
                 } // switch (dwStatus)
 
