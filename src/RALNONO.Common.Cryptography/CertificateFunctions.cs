@@ -25,6 +25,8 @@ namespace RALNONO.Common.Cryptography
 
         private const int CRYPTUI_WIZ_NO_UI = 0x0001;
 
+        private const int CRYPTUI_WIZ_IMPORT_NO_CHANGE_DEST_STORE = 0x00010000;
+
 
         public static X509Certificate2 GetCertificate(CertificateReference reference)
         {
@@ -600,12 +602,23 @@ namespace RALNONO.Common.Cryptography
             CRYPTUI_WIZ_IMPORT_SRC_INFO.pwszPassword = null;
             CRYPTUI_WIZ_IMPORT_SRC_INFO.dwFlags = 3;
 
-            return CyptUI.CryptUIWizImport(
-                CRYPTUI_WIZ_NO_UI,
-                IntPtr.Zero,
-                IntPtr.Zero,
-                ref CRYPTUI_WIZ_IMPORT_SRC_INFO,
-                IntPtr.Zero);
+            // A downloaded file is not trusted: it goes to the intermediate CA store, never to the root store
+            X509Store store = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+
+            try
+            {
+                return CyptUI.CryptUIWizImport(
+                    CRYPTUI_WIZ_NO_UI | CRYPTUI_WIZ_IMPORT_NO_CHANGE_DEST_STORE,
+                    IntPtr.Zero,
+                    IntPtr.Zero,
+                    ref CRYPTUI_WIZ_IMPORT_SRC_INFO,
+                    store.StoreHandle);
+            }
+            finally
+            {
+                store.Close();
+            }
         }
     }
 }
