@@ -153,7 +153,7 @@ namespace RALNONO.Common.Cryptography
                 aes.Key = key;
                 int IVLen = aes.IV.Length;
                 byte[] IV = new byte[IVLen];
-                Buffer.BlockCopy((Array)encryptedData, 0, (Array)IV, 0, IVLen);
+                Buffer.BlockCopy(encryptedData, 0, IV, 0, IVLen);
 
                 aes.IV = IV;
 
@@ -168,8 +168,7 @@ namespace RALNONO.Common.Cryptography
                             cs.Write(encryptedData, IVLen, writeLen);
                             cs.FlushFinalBlock();
 
-                            byte[] ret = ms.ToArray();
-                            return ret;
+                            return ms.ToArray();
                         }
                     }
                 }
@@ -318,7 +317,7 @@ namespace RALNONO.Common.Cryptography
             {
                 rsa.FromXmlString(decryptKey);
 
-                System.Security.Cryptography.RSAParameters rsaParam = rsa.ExportParameters(usePrivateKey);
+                RSAParameters rsaParam = rsa.ExportParameters(usePrivateKey);
 
                 decryptSize = rsa.KeySize / 8;
                 encryptSize = decryptSize - paddingSize;
@@ -423,7 +422,7 @@ namespace RALNONO.Common.Cryptography
             int limitLength = data.Length;
             for (int j = offset; j < limitLength; j++)
             {
-                if (data[j] == (byte)0)
+                if (data[j] == 0)
                 {
                     int length = j + 1;
                     int rsaEncryptLen = limitLength - length;

@@ -361,7 +361,7 @@ namespace RALNONO.Common.Cryptography
             {
                 rsa.FromXmlString(encryptKey);
 
-                System.Security.Cryptography.RSAParameters rsaParam = rsa.ExportParameters(usePrivateKey);
+                RSAParameters rsaParam = rsa.ExportParameters(usePrivateKey);
 
                 decryptSize = rsa.KeySize / 8;
                 encryptSize = decryptSize - paddingSize;
@@ -462,12 +462,12 @@ namespace RALNONO.Common.Cryptography
 
             Rng.GetNonZeroBytes(padding);
 
-            paddingData[0] = (byte)0;
-            paddingData[1] = (byte)2;
+            paddingData[0] = 0;
+            paddingData[1] = 2;
 
             Buffer.BlockCopy(padding, 0, paddingData, 2, padding.Length);
 
-            paddingData[paddingLength - 1] = (byte)0;
+            paddingData[paddingLength - 1] = 0;
             Buffer.BlockCopy(data, 0, paddingData, paddingLength, data.Length);
 
             return paddingData;
