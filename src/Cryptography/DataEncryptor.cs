@@ -371,9 +371,9 @@ namespace RALNONO.Common.Cryptography
             }
 
             // supports multi-blocks
-            int blockCount = Math.DivRem(data.Length, encryptSize, out int remindSize);
+            int blockCount = Math.DivRem(data.Length, encryptSize, out int remainderSize);
 
-            var result = remindSize == 0 ?
+            var result = remainderSize == 0 ?
                 new byte[blockCount * decryptSize] : new byte[(blockCount + 1) * decryptSize];
 
             if (blockCount > 0)
@@ -393,14 +393,14 @@ namespace RALNONO.Common.Cryptography
                 });
             }
 
-            if (remindSize > 0)
+            if (remainderSize > 0)
             {
-                byte[] remind = new byte[remindSize];
-                Buffer.BlockCopy(data, blockCount * encryptSize, remind, 0, remindSize);
+                byte[] remainder = new byte[remainderSize];
+                Buffer.BlockCopy(data, blockCount * encryptSize, remainder, 0, remainderSize);
 
-                remind = EncryptProcess(remind, exponent, modulus, decryptSize);
+                remainder = EncryptProcess(remainder, exponent, modulus, decryptSize);
 
-                Buffer.BlockCopy(remind, 0, result, blockCount * decryptSize, decryptSize);
+                Buffer.BlockCopy(remainder, 0, result, blockCount * decryptSize, decryptSize);
             }
 
             return result;
