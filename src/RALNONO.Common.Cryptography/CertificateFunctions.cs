@@ -193,7 +193,6 @@ namespace RALNONO.Common.Cryptography
         public static bool TryVerify(X509Certificate2 certificate)
         {
             bool verified = false;
-            bool inheritedVerified;
             string error;
             try
             {
@@ -223,7 +222,7 @@ namespace RALNONO.Common.Cryptography
                                 if (status.Status != X509ChainStatusFlags.NoError)
                                 {
 
-                                    X509ChainStatusFlags StatusFlagsGroup1 = X509ChainStatusFlags.NotTimeValid |
+                                    X509ChainStatusFlags failureFlags = X509ChainStatusFlags.NotTimeValid |
                                                                             X509ChainStatusFlags.NotTimeNested |
                                                                             X509ChainStatusFlags.Revoked |
                                                                             X509ChainStatusFlags.NotSignatureValid |
@@ -243,15 +242,15 @@ namespace RALNONO.Common.Cryptography
                                                                             X509ChainStatusFlags.NoIssuanceChainPolicy;
 
 
-                                    if ((status.Status & StatusFlagsGroup1) != 0)
+                                    if ((status.Status & failureFlags) != 0)
                                         return verified;
 
 
-                                    X509ChainStatusFlags StatusFlagsGroup2 = X509ChainStatusFlags.RevocationStatusUnknown |
+                                    X509ChainStatusFlags missingIssuerFlags = X509ChainStatusFlags.RevocationStatusUnknown |
                                                             X509ChainStatusFlags.Cyclic |
                                                             X509ChainStatusFlags.PartialChain;
 
-                                    if ((status.Status & StatusFlagsGroup2) != 0)
+                                    if ((status.Status & missingIssuerFlags) != 0)
                                     {
                                         string[] arrAuthorityInfoAccessPointStrings = GetAuthorityInfoAccessPoints(element.Certificate);
 
@@ -273,10 +272,10 @@ namespace RALNONO.Common.Cryptography
                                         }
                                     }
 
-                                    X509ChainStatusFlags StatusFlagsGroup3 = X509ChainStatusFlags.RevocationStatusUnknown |
+                                    X509ChainStatusFlags missingCrlFlags = X509ChainStatusFlags.RevocationStatusUnknown |
                                                                                 X509ChainStatusFlags.OfflineRevocation;
 
-                                    if ((status.Status & StatusFlagsGroup3) != 0)
+                                    if ((status.Status & missingCrlFlags) != 0)
                                     {
                                         foreach (String tempUrl in GetCrlDistPoints(element.Certificate))
                                         {
@@ -297,8 +296,7 @@ namespace RALNONO.Common.Cryptography
                         }
 
 
-                        inheritedVerified = Verify(certificate, out error);
-                        verified = inheritedVerified;
+                        verified = Verify(certificate, out error);
                     }
                     else
                         verified = true; // Built successfully the second time
@@ -594,13 +592,13 @@ namespace RALNONO.Common.Cryptography
         /// </summary>
         private static bool InstallCertificate(string filePath)
         {
-            CRYPTUI_WIZ_IMPORT_SRC_INFO  CRYPTUI_WIZ_IMPORT_SRC_INFO = new CRYPTUI_WIZ_IMPORT_SRC_INFO();
+            CRYPTUI_WIZ_IMPORT_SRC_INFO importSource = new CRYPTUI_WIZ_IMPORT_SRC_INFO();
 
-            CRYPTUI_WIZ_IMPORT_SRC_INFO.dwSize = Marshal.SizeOf(CRYPTUI_WIZ_IMPORT_SRC_INFO);
-            CRYPTUI_WIZ_IMPORT_SRC_INFO.dwSubjectChoice = CRYPTUI_WIZ_IMPORT_SUBJECT_FILE;
-            CRYPTUI_WIZ_IMPORT_SRC_INFO.pwszFileName = filePath;
-            CRYPTUI_WIZ_IMPORT_SRC_INFO.pwszPassword = null;
-            CRYPTUI_WIZ_IMPORT_SRC_INFO.dwFlags = 3;
+            importSource.dwSize = Marshal.SizeOf(importSource);
+            importSource.dwSubjectChoice = CRYPTUI_WIZ_IMPORT_SUBJECT_FILE;
+            importSource.pwszFileName = filePath;
+            importSource.pwszPassword = null;
+            importSource.dwFlags = 3;
 
             // A downloaded file is not trusted: it goes to the intermediate CA store, never to the root store
             X509Store store = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
@@ -612,7 +610,7 @@ namespace RALNONO.Common.Cryptography
                     CRYPTUI_WIZ_NO_UI | CRYPTUI_WIZ_IMPORT_NO_CHANGE_DEST_STORE,
                     IntPtr.Zero,
                     IntPtr.Zero,
-                    ref CRYPTUI_WIZ_IMPORT_SRC_INFO,
+                    ref importSource,
                     store.StoreHandle);
             }
             finally
