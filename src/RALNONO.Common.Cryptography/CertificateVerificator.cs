@@ -39,10 +39,10 @@ namespace RALNONO.Common.Cryptography
 
 
             // Executes the verification
-            bool bIsRevoked = Crypt32.CertVerifyRevocation(65537, 1, 1, rgpvCerts, 1, ref stCertRevocationPara, ref stCertRevocationStatus);
+            bool bNoneRevoked = Crypt32.CertVerifyRevocation(65537, 1, 1, rgpvCerts, 1, ref stCertRevocationPara, ref stCertRevocationStatus);
 
 
-            if (!bIsRevoked)
+            if (!bNoneRevoked)
             {
                 uint dwStatus = stCertRevocationStatus.dwError;
 
@@ -73,7 +73,7 @@ namespace RALNONO.Common.Cryptography
 
                 } // switch (dwStatus)
 
-            } // if (!bIsRevoked)
+            } // if (!bNoneRevoked)
 
 
 
