@@ -11,7 +11,7 @@ using System.Text;
 
 using RALNONO.Common.Win32API;
 using RALNONO.Common.Win32API.Crypt32;
-using RALNONO.Common.Win32API.CyptUI;
+using RALNONO.Common.Win32API.CryptUI;
 
 
 namespace RALNONO.Common.Cryptography
@@ -120,7 +120,7 @@ namespace RALNONO.Common.Cryptography
 
             IntPtr ptr = IntPtr.Zero;
 
-            bool successForKProvInfo = Crypt32.CertGetCertificateContextProperty(handle, CErt.CERT_KEY_PROV_INFO_PROP_ID, ptr, ref size);
+            bool successForKProvInfo = Crypt32.CertGetCertificateContextProperty(handle, Cert.CERT_KEY_PROV_INFO_PROP_ID, ptr, ref size);
 
             if (!successForKProvInfo)
             {
@@ -128,7 +128,7 @@ namespace RALNONO.Common.Cryptography
 
                 ptr = Marshal.AllocHGlobal(new IntPtr(size));
 
-                successForKProvInfo = Crypt32.CertGetCertificateContextProperty(handle, CErt.CERT_KEY_PROV_INFO_PROP_ID, ptr, ref size);
+                successForKProvInfo = Crypt32.CertGetCertificateContextProperty(handle, Cert.CERT_KEY_PROV_INFO_PROP_ID, ptr, ref size);
 
                 if (!successForKProvInfo)
                 {
@@ -147,7 +147,7 @@ namespace RALNONO.Common.Cryptography
 
             ptr = Marshal.AllocHGlobal((int)size);
 
-            successForKProvInfo = Crypt32.CertGetCertificateContextProperty(handle, CErt.CERT_KEY_PROV_INFO_PROP_ID, ptr, ref size);
+            successForKProvInfo = Crypt32.CertGetCertificateContextProperty(handle, Cert.CERT_KEY_PROV_INFO_PROP_ID, ptr, ref size);
 
             if (!successForKProvInfo)
             {
@@ -606,7 +606,7 @@ namespace RALNONO.Common.Cryptography
 
             try
             {
-                return CyptUI.CryptUIWizImport(
+                return CryptUI.CryptUIWizImport(
                     CRYPTUI_WIZ_NO_UI | CRYPTUI_WIZ_IMPORT_NO_CHANGE_DEST_STORE,
                     IntPtr.Zero,
                     IntPtr.Zero,

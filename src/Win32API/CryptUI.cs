@@ -1,12 +1,12 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace RALNONO.Common.Win32API.CyptUI
+namespace RALNONO.Common.Win32API.CryptUI
 {
     /// <summary>
     /// Declarations of cryptui.dll.
     /// </summary>
-    public static class CyptUI
+    public static class CryptUI
     {
         /// <summary>
         /// Imports a certificate, certificate trust list, certificate revocation list or certificate store.

@@ -3,7 +3,7 @@ namespace RALNONO.Common.Win32API
     /// <summary>
     /// Certificate constants of the Windows CryptoAPI.
     /// </summary>
-    public static class CErt
+    public static class Cert
     {
         /// <summary>
         /// The CRYPT_KEY_PROV_INFO property of a certificate context.
